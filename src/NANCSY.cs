@@ -50,6 +50,12 @@ namespace NANCSY
 
         private List<int> connectedDevices = new List<int>();
 
+        private Motor[] Motors = new Motor[8];
+
+        private List<string[]> axesConfig = new List<string[]>();
+
+        private int maximumAxes;
+
         BackgroundWorker slowWorker = new BackgroundWorker();
 
         bool communicating = false;
@@ -685,7 +691,9 @@ namespace NANCSY
 
         private void exitToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Application.Exit();
+            // Closing the main window ends the program and raises FormClosed, which saves;
+            // Mono's Application.Exit() raises FormClosing only.
+            Close();
         }
 
         private void reconnectToolStripMenuItem_Click(object sender, EventArgs e)

@@ -508,9 +508,9 @@ namespace NANCSY
                 if (currentProgress < 100 && currentProgress > 0)
                     Motors[i].Progress = currentProgress;
                 else if (currentProgress < 100)
-                    Motors[i].Progress = 100;
-                else
                     Motors[i].Progress = 0;
+                else
+                    Motors[i].Progress = 100;
                 // display the progress bar at the bottom
                 Motors[i].ProgressStop.Width = Motors[i].Comment.Width * (Motors[i].Progress) / 100;
             }
@@ -602,7 +602,12 @@ namespace NANCSY
         // Open csv in external editor
         private void OpenCSVButton_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start(csvPath);
+            // Mono's shell execute hands a document to no opener, so there the desktop's opener
+            // is started by name.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.Diagnostics.Process.Start("xdg-open", "\"" + csvPath + "\"");
+            else
+                System.Diagnostics.Process.Start(csvPath);
         }
         //Load Database for the motor status from a user specified spread sheet. and checking it for validity using the Get Database Event Methods.
         private void LoadButton_Click(object sender, EventArgs e)
@@ -1157,9 +1162,8 @@ MessageBoxIcon.Warning);
             if (Connected)
             {
                 Button button = (Button)sender;
-                // The "moveDown" prefix would need 8 characters, but the code starts the digits at
-                // index 6. The button names must put the 1-based number there.
-                int motornumber = Convert.ToInt32(button.Name.Substring(6)) - 1;
+                // The "moveDown" prefix is 8 characters long.
+                int motornumber = Convert.ToInt32(button.Name.Substring(8)) - 1;
                 if (Motors[motornumber].Check.Checked)
                 {
                     if (Convert.ToDouble(Motors[motornumber].Target.Text) < MaxTarget)

@@ -15,9 +15,9 @@ namespace NANCSY
             if (Connected)
             {
                 Button pressedButton = (Button)sender;
-                // The button name carries the 1-based axis number from character 8 onward.
-                // Subtracting 1 turns it into an index into Motors.
-                int axisNumber = Convert.ToInt32(pressedButton.Name.Substring(8)) - 1;
+                // The button name carries the 1-based axis number after the 6-character "moveUp"
+                // prefix. Subtracting 1 turns it into an index into Motors.
+                int axisNumber = Convert.ToInt32(pressedButton.Name.Substring(6)) - 1;
                 if (Motors[axisNumber].Check.Checked)
                 {
                     //If target is reachable, go there.
@@ -216,12 +216,18 @@ namespace NANCSY
                         // a fixed count and adds no extra steps.
                         if (!Motors[i].LastDirection) Motors[i].ActualPosition = Motors[i].ActualPosition + Motors[i].Backlash; 
                         
-                        // The selector is 0xF plus the slave access flags, unlike the plain 0xF
-                        // used in the other handlers. This path always addresses registers by i*4
-                        // without rebasing axes above 3.
-                        write(0x3F, (byte)(0xF + slaveReadAccess + slaveWriteAccess));
-                        write((byte)(i * 4), 0xFE);
-                        write((byte)(1 + i * 4), 0xFE);
+                        if (i > 3)
+                        {
+                            write(0x3F, (byte)connectedDevices[0]);
+                            write((byte)((i - 4) * 4), 0xFE);
+                            write((byte)(1 + (i - 4) * 4), 0xFE);
+                        }
+                        else
+                        {
+                            write(0x3F, 0x0F);
+                            write((byte)(i * 4), 0xFE);
+                            write((byte)(1 + i * 4), 0xFE);
+                        }
 
                         runDown(i);
                         Motors[i].RunningUp = false;
@@ -438,7 +444,7 @@ namespace NANCSY
                             // Anything rounding to 100 or more shows 100.
                             if ((int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) < 100 && (int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) > 0) Motors[i].Progress = (int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100);
 
-                            else if ((int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) < 0) Motors[i].Progress = 0;
+                            else if ((int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) <= 0) Motors[i].Progress = 0;
 
                             else Motors[i].Progress = 100;
 
@@ -482,7 +488,7 @@ namespace NANCSY
 
                             if ((int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) < 100 && (int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) > 0) Motors[i].Progress = (int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100);
 
-                            else if ((int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) < 0) Motors[i].Progress = 0;
+                            else if ((int)System.Math.Round(Motors[i].ActualPosition / (Motors[i].MaxRange - Motors[i].MinRange) * 100) <= 0) Motors[i].Progress = 0;
 
                             else Motors[i].Progress = 100;
                             Motors[i].ProgressStop.Width = Motors[i].Comment.Width * Motors[i].Progress / 100;

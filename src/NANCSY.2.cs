@@ -465,12 +465,13 @@ namespace NANCSY
         //The user has the option to load values from a CSV file if the name and position values are still valid this is done by the Get Database Method
         private void GetDatabase()
         {
-            //First clear the axesconfig most likely left over from a headerfile from the last. defult information.
-            axesConfig.Clear();
             string line;
             // The file must have a header line and then one comma-separated row per axis in the
             // column order written by SaveDatabase.
             StreamReader axisConfigDatabase = new StreamReader(csvPath);
+            //Then clear the axesconfig most likely left over from a headerfile from the last. defult information.
+            // A file that cannot be opened leaves the rows as they were, for SaveDatabase.
+            axesConfig.Clear();
             //skip the header line
             axisConfigDatabase.ReadLine();
             // then for every line in the database add the comma delimited list to the axesconfage

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -78,6 +80,14 @@ namespace NANCSY.Tests
 
         public void Answer(DialogResult result) => Answer(dialog => dialog.DialogResult = result);
 
+        // Answers a file dialog as a user does: types the path and presses Save or Open; then runs after.
+        public void AnswerFile(string path, Action after = null) => Answer(dialog =>
+        {
+            dialog.Controls.OfType<ComboBox>().Last(box => box.GetType() == typeof(ComboBox)).Text = path;
+            dialog.Controls.OfType<Button>().First(button => button.Text == "Save" || button.Text == "Open").PerformClick();
+            after?.Invoke();
+        });
+
         private void AnswerDialogs()
         {
             foreach (Form dialog in Application.OpenForms.Cast<Form>().ToList())
@@ -90,6 +100,13 @@ namespace NANCSY.Tests
         }
 
         public string PathOf(string name) => Path.Combine(Folder, name);
+
+        public void Edit(string file, string from, string to)
+        {
+            string text = System.IO.File.ReadAllText(PathOf(file));
+            Assert.Contains(from, text);
+            System.IO.File.WriteAllText(PathOf(file), text.Replace(from, to));
+        }
 
         public T Get<T>(string name) where T : Control => (T)Form.Controls.Find(name, true).Single();
 
@@ -104,10 +121,20 @@ namespace NANCSY.Tests
 
         public string Status => Get<StatusStrip>("statusStrip1").Items["statusLabel1"].Text;
 
+        // Raises an event of a control as Windows Forms does, through its On... method.
+        public static void Raise(Control control, string method, EventArgs args) =>
+            control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
+
         // Presses (down) or releases a button as the mouse does.
         public void Mouse(string name, bool down) =>
-            typeof(Control).GetMethod(down ? "OnMouseDown" : "OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(Get<Button>(name), new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+            Raise(Get<Button>(name), down ? "OnMouseDown" : "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+
+        public double Position(int axis) => double.Parse(Text("position" + axis), CultureInfo.InvariantCulture);
+
+        public bool Stopped(int axis) => Get<Panel>("progressStop" + axis).BackColor.ToArgb() == Color.Red.ToArgb();
+
+        // Waits until the axis's move has ended at the position shown.
+        public void WaitForStop(int axis, string position) => WaitFor(() => Text("position" + axis) == position && Stopped(axis));
 
         public void WaitFor(Func<bool> condition, double seconds = 15)
         {
@@ -130,10 +157,10 @@ namespace NANCSY.Tests
         }
 
         // The board stand-in's finished moves, as stubs/with-board logs them to BOARD_LOG.
-        public static string[] BoardLog()
+        public static string[] BoardLog(int skip = 0)
         {
             using (FileStream log = new FileStream(Environment.GetEnvironmentVariable("BOARD_LOG"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                return new StreamReader(log).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                return new StreamReader(log).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(skip).ToArray();
         }
     }
 }

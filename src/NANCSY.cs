@@ -457,7 +457,8 @@ namespace NANCSY
 
         private void Disconnect()
         {
-            Com.ClosePort();
+            // With no port listed at the start, no port object was ever made.
+            if (Com != null) Com.ClosePort();
             Connected = false;
             deviceConnected = false;
             statusLabel1.Text = "Disconnected";

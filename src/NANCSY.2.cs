@@ -815,6 +815,7 @@ MessageBoxIcon.Warning);
                             if (Motors[i].LastDirection)
                                 currentSteps += stepsPerMilliMeter * Motors[i].Backlash;
                             //send the steps the motor has to off
+                            currentSteps = Math.Round(currentSteps);
                             int least = Convert.ToInt16(currentSteps % 256);
                             // The step count is split into two bytes. For example, 1000 steps give
                             // a low byte of 232 and a high byte of 3, since 3*256+232 = 1000.
@@ -860,6 +861,7 @@ MessageBoxIcon.Warning);
                             if (!Motors[i].LastDirection)
                                 currentSteps += stepsPerMilliMeter * Motors[i].Backlash;
                             // This is the same two-byte split as the up case.
+                            currentSteps = Math.Round(currentSteps);
                             int least = Convert.ToInt16(currentSteps % 256);
                             int rem = (int)(Math.Floor(currentSteps / 256));
                             if (i > 3)
@@ -1022,6 +1024,7 @@ MessageBoxIcon.Warning);
                     // worker this first leg is the backlash leg.
                     backlash1 = (stepsPerMilliMeter *Motors[motornumber].Backlash);
                     //break the number up into the appropriate form to write to the slave address
+                    backlash1 = Math.Round(backlash1);
                     int least1 = Convert.ToInt16(backlash1 % 256);
                     // This is the same two-byte split as the normal move. For example, 300 steps
                     // give a low byte of 44 and a high byte of 1.
@@ -1115,6 +1118,7 @@ MessageBoxIcon.Warning);
                     write(63, (byte)(15 + slaveReadAccess + slaveWriteAccess));
                     Motors[motornumber].BacklashRun = true;
                     backlash1 = stepsPerMilliMeter * Motors[motornumber].Backlash;
+                    backlash1 = Math.Round(backlash1);
                     int least1 = Convert.ToInt16(backlash1 % 256);
                     int rem1 = (int)(Math.Floor(backlash1 / 256));
                     if (motornumber > 3)
@@ -1184,6 +1188,7 @@ MessageBoxIcon.Warning);
                     currentSteps = stepsPerMilliMeter * Convert.ToDouble(Motors[motornumber].Steps.Text);
                     if (!Motors[motornumber].LastDirection)
                         currentSteps += stepsPerMilliMeter * Motors[motornumber].Backlash;
+                    currentSteps = Math.Round(currentSteps);
                     int least = Convert.ToInt16(currentSteps % 256);
                     int rem = (int)(Math.Floor(currentSteps / 256));
                     if (motornumber > 3)

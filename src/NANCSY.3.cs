@@ -41,8 +41,9 @@ namespace NANCSY
                     if (Motors[axisNumber].LastDirection) steps += stepsPerMilliMeter * Motors[axisNumber].Backlash;
 
                     // Split the step count into two register bytes. For example, 1000 steps gives
-                    // low byte 232 and high byte 3. Convert.ToInt16 rounds any fractional
-                    // remainder, so the low byte can round up rather than truncate.
+                    // low byte 232 and high byte 3. The count is rounded to whole steps first, so a
+                    // remainder that rounds up to 256 carries into the high byte.
+                    steps = System.Math.Round(steps);
                     int lowByte = Convert.ToInt16(steps % 256);
                     // The high byte is cast to a byte when written, so only counts below 65536
                     // reach the board intact.
@@ -112,6 +113,7 @@ namespace NANCSY
                         // the mirror of the up handlers.
                         if (!Motors[i].LastDirection) steps += stepsPerMilliMeter * Motors[i].Backlash;
 
+                        steps = System.Math.Round(steps);
                         int lowByte = Convert.ToInt16(steps % 256);
                         int highByte = (int)System.Math.Floor(steps / 256);
 
@@ -169,6 +171,7 @@ namespace NANCSY
 
                         if (Motors[i].LastDirection) steps += stepsPerMilliMeter * Motors[i].Backlash;
 
+                        steps = System.Math.Round(steps);
                         int lowByte = Convert.ToInt16(steps % 256);
                         int highByte = (int)System.Math.Floor(steps / 256);
 

@@ -97,6 +97,19 @@ namespace NANCSY.Tests
                 Assert.True(s.Stopped(1));
                 Assert.True(s.Position(1) < 1);
                 Assert.Equal(s.Text("position1"), s.Text("target1"));
+
+                // 1000 * (0.282 - 0.026) is a hair under 256 steps.
+                s.Answer(dialog =>
+                {
+                    ((setPositionForm)dialog).MotorPosition1.Text = "0.026";
+                    dialog.DialogResult = DialogResult.OK;
+                });
+                s.Click("button3");
+                int log = Session.BoardLog().Length;
+                s.Type("target1", "0.282");
+                s.Click("runButton");
+                s.WaitForStop(1, "0.282");
+                Assert.StartsWith("board 15 axis 1 up 256 steps", Session.BoardLog(log).Single());
             }, s => s.Edit("axesConfig.csv", "True,Axis 1,0.010,0.200,0.000,0.000,,0,0,50", "True,Axis 1,0.010,0.200,0.000,0.000,,0,0,1"));
         }
 

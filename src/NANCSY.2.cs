@@ -164,7 +164,7 @@ namespace NANCSY
             }
             catch (FormatException)
             {
-                textBox.Text = MaxTarget.ToString("####0.000");
+                textBox.Text = maxVelocity.ToString("####0.000");
             }
             //after the calculation of the velocity from steps, prescaler, and clock frequency
             double velocity;
@@ -264,7 +264,7 @@ namespace NANCSY
             }
             catch (FormatException)
             {
-                velocityAll.Text = MaxTarget.ToString("####0.000");
+                velocityAll.Text = maxVelocity.ToString("####0.000");
             }
             //each of the motors have their own velocity text box which can be set simulataneously.
             for (int i = 0; i < axesCount; i++)

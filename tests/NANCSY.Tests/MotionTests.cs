@@ -184,6 +184,9 @@ namespace NANCSY.Tests
                 s.Type("velocity1", "0.5");
                 s.Pump(1.3);
                 Assert.Equal("0.200", s.Text("velocity1"));
+                s.Type("velocity1", "x");
+                s.WaitFor(() => s.Text("velocity1") != "x");
+                Assert.Equal("0.200", s.Text("velocity1"));
                 s.Type("velocity1", "0.001");
                 s.Click("velocityDown1");
                 Assert.Equal("0.001", s.Text("velocity1"));

@@ -679,99 +679,102 @@ namespace NANCSY
                 run = false;
 
 
-                for (int motornumber = 0; motornumber < 8; motornumber++)
+                // Each pass reads the axis rows and talks to the boards on the UI thread, between
+                // the timer's and the buttons' own transfers.
+                this.Invoke(new MethodInvoker(() =>
                 {
-                    //If at least one engine is running, keep looping.
-                    if (Motors[motornumber].SlowRunning) run = true;
-
-                    // Pacing applies only to checked axes that still have a distance to cover (or
-                    // a held button), whose speed is below MinVelocity or being edited, and that
-                    // are not taking up backlash.
-                    if (Motors[motornumber].Check.Checked && (Convert.ToDouble(Motors[motornumber].Target.Text) != Convert.ToDouble(Motors[motornumber].Position.Text) || continousMouseDown) && (Convert.ToDouble(Motors[motornumber].Velocity.Text) < MinVelocity || Motors[motornumber].VelocityTextUpdate) && !Motors[motornumber].BacklashRun)
+                    for (int motornumber = 0; motornumber < 8; motornumber++)
                     {
-                        if (Motors[motornumber].WorkerReset || lastTick[motornumber] == 0)
+                        //If at least one engine is running, keep looping.
+                        if (Motors[motornumber].SlowRunning) run = true;
+
+                        // Pacing applies only to checked axes that still have a distance to cover (or
+                        // a held button), whose speed is below MinVelocity or being edited, and that
+                        // are not taking up backlash.
+                        if (Motors[motornumber].Check.Checked && (Convert.ToDouble(Motors[motornumber].Target.Text) != Convert.ToDouble(Motors[motornumber].Position.Text) || continousMouseDown) && (Convert.ToDouble(Motors[motornumber].Velocity.Text) < MinVelocity || Motors[motornumber].VelocityTextUpdate) && !Motors[motornumber].BacklashRun)
                         {
-                            // The first pass or a reset takes a new time origin and starts
-                            // counting from the displayed position.
-                            lastTick[motornumber] = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-                            lastSteps[motornumber] = 0;
-                            Motors[motornumber].WorkerReset = false;
-                            MMAlreadyTravelled[motornumber] = Convert.ToDouble(Motors[motornumber].Position.Text);
-                        }
-
-                        // While the velocity text is being edited, the previous speed is kept.
-                        if (!Motors[motornumber].VelocityTextUpdate) speed = Convert.ToDouble(Motors[motornumber].Velocity.Text);
-
-                        // Steps due = elapsed ms * spms * speed. For example, 200 steps/mm, speed
-                        // 0.5 and 1000 ms give 100 steps.
-                        currentTick = (int)System.Math.Round((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - lastTick[motornumber]) / (1 / (spms * speed)));
-
-                        if (currentTick > lastSteps[motornumber])
-                        {
-                            if (motornumber > 3)
+                            if (Motors[motornumber].WorkerReset || lastTick[motornumber] == 0)
                             {
-                                write(0x3F, (byte)connectedDevices[0]);
-                                // Only the steps gained since the last pass are sent, with a zero
-                                // high byte, so each increment must stay below 256.
-                                write((byte)((motornumber - 4) * 4), (byte)(currentTick - lastSteps[motornumber]));
-                                write((byte)(1 + (motornumber - 4) * 4), (byte)0x00);
-                                // The direction register takes 2 or 3 plus the multiplier,
-                                // depending on LastDirection.
-                                if (Motors[motornumber].LastDirection) write((byte)(3 + (motornumber - 4) * 4), (byte)(2 + multiplier));
-                                else write((byte)(3 + (motornumber - 4) * 4), (byte)(3 + multiplier));
+                                // The first pass or a reset takes a new time origin and starts
+                                // counting from the displayed position.
+                                lastTick[motornumber] = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                                lastSteps[motornumber] = 0;
+                                Motors[motornumber].WorkerReset = false;
+                                MMAlreadyTravelled[motornumber] = Convert.ToDouble(Motors[motornumber].Position.Text);
                             }
-                            else
+
+                            // While the velocity text is being edited, the previous speed is kept.
+                            if (!Motors[motornumber].VelocityTextUpdate) speed = Convert.ToDouble(Motors[motornumber].Velocity.Text);
+
+                            // Steps due = elapsed ms * spms * speed. For example, 200 steps/mm, speed
+                            // 0.5 and 1000 ms give 100 steps.
+                            currentTick = (int)System.Math.Round((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - lastTick[motornumber]) / (1 / (spms * speed)));
+
+                            if (currentTick > lastSteps[motornumber])
                             {
-                                write(0x3F, 0xF);
-
-                                write((byte)(motornumber * 4), (byte)(currentTick - lastSteps[motornumber]));
-                                write((byte)(1 + motornumber * 4), 0x00);
-
-                                if (Motors[motornumber].LastDirection) write((byte)(3 + motornumber * 4), (byte)(2 + multiplier));
-                                else write((byte)(3 + motornumber * 4), (byte)(3 + multiplier));
-                            }
-                            z = lastSteps[0];
-
-                            lastSteps[motornumber] = (int)currentTick;
-
-                            // Steps are scaled back to thousandths of a mm. For example, 100 steps
-                            // / 0.2 = 500, and /1000 below gives 0.5 mm.
-                            stepsTravelledByEngine = (int)System.Math.Round(lastSteps[motornumber] / spms);
-
-                            if (MMAlreadyTravelled[motornumber] + (stepsTravelledByEngine / 1000) != Convert.ToDouble(Motors[motornumber].Position.Text))
-                            {
-                                // LastDirection true moves the position down here, the opposite
-                                // sense from the button handlers' up path.
-                                if (Motors[motornumber].LastDirection) Motors[motornumber].ActualPosition = MMAlreadyTravelled[motornumber] - (stepsTravelledByEngine / 1000);
-
-                                else Motors[motornumber].ActualPosition = MMAlreadyTravelled[motornumber] + (stepsTravelledByEngine / 1000);
-
-                                if (!Motors[motornumber].Delta)
+                                if (motornumber > 3)
                                 {
-                                    // The worker runs off the UI thread, so text boxes are updated
-                                    // through Invoke.
-                                    this.Invoke(new MethodInvoker(() =>
-                                    {
-                                        Motors[motornumber].Position.Text = Motors[motornumber].ActualPosition.ToString("####0.000");
-                                    }));
+                                    write(0x3F, (byte)connectedDevices[0]);
+                                    // Only the steps gained since the last pass are sent, with a zero
+                                    // high byte, so each increment must stay below 256.
+                                    write((byte)((motornumber - 4) * 4), (byte)(currentTick - lastSteps[motornumber]));
+                                    write((byte)(1 + (motornumber - 4) * 4), (byte)0x00);
+                                    // The direction register takes 2 or 3 plus the multiplier,
+                                    // depending on LastDirection.
+                                    if (Motors[motornumber].LastDirection) write((byte)(3 + (motornumber - 4) * 4), (byte)(2 + multiplier));
+                                    else write((byte)(3 + (motornumber - 4) * 4), (byte)(3 + multiplier));
                                 }
                                 else
                                 {
-                                    this.Invoke(new MethodInvoker(() =>
+                                    write(0x3F, 0xF);
+
+                                    write((byte)(motornumber * 4), (byte)(currentTick - lastSteps[motornumber]));
+                                    write((byte)(1 + motornumber * 4), 0x00);
+
+                                    if (Motors[motornumber].LastDirection) write((byte)(3 + motornumber * 4), (byte)(2 + multiplier));
+                                    else write((byte)(3 + motornumber * 4), (byte)(3 + multiplier));
+                                }
+                                z = lastSteps[0];
+
+                                lastSteps[motornumber] = (int)currentTick;
+
+                                // Steps are scaled back to thousandths of a mm. For example, 100 steps
+                                // / 0.2 = 500, and /1000 below gives 0.5 mm.
+                                stepsTravelledByEngine = (int)System.Math.Round(lastSteps[motornumber] / spms);
+
+                                if (MMAlreadyTravelled[motornumber] + (stepsTravelledByEngine / 1000) != Convert.ToDouble(Motors[motornumber].Position.Text))
+                                {
+                                    // LastDirection true moves the position down here, the opposite
+                                    // sense from the button handlers' up path.
+                                    if (Motors[motornumber].LastDirection) Motors[motornumber].ActualPosition = MMAlreadyTravelled[motornumber] - (stepsTravelledByEngine / 1000);
+
+                                    else Motors[motornumber].ActualPosition = MMAlreadyTravelled[motornumber] + (stepsTravelledByEngine / 1000);
+
+                                    if (!Motors[motornumber].Delta)
                                     {
-                                        Motors[motornumber].Position.Text = (Motors[motornumber].ActualPosition - Motors[motornumber].ZeroPosition).ToString("####0.000");
-                                    }));
+                                        this.Invoke(new MethodInvoker(() =>
+                                        {
+                                            Motors[motornumber].Position.Text = Motors[motornumber].ActualPosition.ToString("####0.000");
+                                        }));
+                                    }
+                                    else
+                                    {
+                                        this.Invoke(new MethodInvoker(() =>
+                                        {
+                                            Motors[motornumber].Position.Text = (Motors[motornumber].ActualPosition - Motors[motornumber].ZeroPosition).ToString("####0.000");
+                                        }));
+                                    }
                                 }
                             }
                         }
+                        else if (!Motors[motornumber].BacklashRun)
+                        {
+                            // Axes left out of pacing are marked idle unless they are taking up
+                            // backlash.
+                            Motors[motornumber].SlowRunning = false;
+                        }
                     }
-                    else if (!Motors[motornumber].BacklashRun)
-                    {
-                        // Axes left out of pacing are marked idle unless they are taking up
-                        // backlash.
-                        Motors[motornumber].SlowRunning = false;
-                    }
-                }
+                }));
             } while (!slowWorker.CancellationPending & run);
         }
 

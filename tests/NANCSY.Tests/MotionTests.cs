@@ -133,9 +133,11 @@ namespace NANCSY.Tests
                 s.Type("velocity1", "0.010");
                 s.Pump(1.3);
                 s.Type("target1", "0.040");
+                s.Type("target5", "0.600");
                 s.Click("runButton");
+                s.WaitForStop(5, "0.600");
                 s.WaitForStop(1, "0.040");
-            });
+            }, s => s.Edit("Admin/userSettings", "axesCount=4", "axesCount=5"));
         }
 
         [Fact]

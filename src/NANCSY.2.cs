@@ -1176,10 +1176,10 @@ MessageBoxIcon.Warning);
                         // The new target is one step size below the current position, not below
                         // the old target.
                         Motors[motornumber].Target.Text = (Motors[motornumber].ActualPosition - Convert.ToDouble(Motors[motornumber].Steps.Text)).ToString("####0.000");
-                        //if the target textbox is greater than the max limit
-                        if (Convert.ToDouble(Motors[motornumber].Target.Text) > MaxTarget)
+                        //if the target textbox is less than the min limit
+                        if (Convert.ToDouble(Motors[motornumber].Target.Text) < MinTarget)
                         {
-                            Motors[motornumber].Target.Text = MaxTarget.ToString("#,###0.000");
+                            Motors[motornumber].Target.Text = MinTarget.ToString("#,###0.000");
                         }
                     }
                     double currentSteps = 0;

@@ -100,9 +100,9 @@ namespace NANCSY
                         if (Convert.ToDouble(Motors[i].Target.Text) < MaxTarget)
                         {
                             Motors[i].Target.Text = (Motors[i].ActualPosition - Convert.ToDouble(Motors[i].Steps.Text)).ToString("####0.000");
-                            if (Convert.ToDouble(Motors[i].Target.Text) > MaxTarget)
+                            if (Convert.ToDouble(Motors[i].Target.Text) < MinTarget)
                             {
-                                Motors[i].Target.Text = MaxTarget.ToString("#,###0.000");
+                                Motors[i].Target.Text = MinTarget.ToString("#,###0.000");
                             }
                         }
 

@@ -752,17 +752,11 @@ namespace NANCSY
 
                                     if (!Motors[motornumber].Delta)
                                     {
-                                        this.Invoke(new MethodInvoker(() =>
-                                        {
-                                            Motors[motornumber].Position.Text = Motors[motornumber].ActualPosition.ToString("####0.000");
-                                        }));
+                                        Motors[motornumber].Position.Text = Motors[motornumber].ActualPosition.ToString("####0.000");
                                     }
                                     else
                                     {
-                                        this.Invoke(new MethodInvoker(() =>
-                                        {
-                                            Motors[motornumber].Position.Text = (Motors[motornumber].ActualPosition - Motors[motornumber].ZeroPosition).ToString("####0.000");
-                                        }));
+                                        Motors[motornumber].Position.Text = (Motors[motornumber].ActualPosition - Motors[motornumber].ZeroPosition).ToString("####0.000");
                                     }
                                 }
                             }

@@ -22,7 +22,7 @@ namespace NANCSY
             //Convert to 0 based index
             int motornumber = Convert.ToInt32(button.Name.Substring(7)) - 1;
             //Only if the stepsize in currently less then 1, is it allowed to be incremented. otherwise a step size of > 1 could cause damage to the motor.
-            if (Convert.ToDouble(Motors[motornumber].Steps.Text) < 1)
+            if (Convert.ToDouble(Motors[motornumber].Steps.Text) < MaxSteps)
             {
                 Motors[motornumber].Steps.Text = (0.01 + Convert.ToDouble(Motors[motornumber].Steps.Text)).ToString("####0.000");
             }
@@ -126,14 +126,14 @@ namespace NANCSY
             {
                 // The step size is kept within 0..1. For example, 1.25 becomes 1.000 and -0.01
                 // becomes 0.000.
-                if (Convert.ToDouble(textBox.Text) > 1)
+                if (Convert.ToDouble(textBox.Text) > MaxSteps)
                 {
-                    textBox.Text = 1.ToString("####0.000");
+                    textBox.Text = MaxSteps.ToString("####0.000");
                 }
                 //The steps text should not go below 0.
-                if (Convert.ToDouble(textBox.Text) < 0)
+                if (Convert.ToDouble(textBox.Text) < MinSteps)
                 {
-                    textBox.Text = 0.ToString("####0.000");
+                    textBox.Text = MinSteps.ToString("####0.000");
                 }
             }
             catch (FormatException)
@@ -219,16 +219,16 @@ namespace NANCSY
                 }
                 //Since the user will not likely be the type to precisely measure velocity as is necessary for this controlling scheme
                 //use the steps to calculate backwards to give the user a chance to understand hwo many millimeters per second the motor can travel.
-                int desiredi = (int)(Math.Round(5000000.0 / (velocity * (prescaler + 1) * stepsPerMilliMeter * 16))) - 1;
+                int desiredi = (int)(Math.Round(Clock / (velocity * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
                 //Choose the correct slave.Each slave has 4 memory controlling registers for running the stepper motors. 
-                write(63, (byte)(15 + slaveReadAccess + slaveWriteAccess));
+                write(IDAddress, (byte)(Master + slaveReadAccess + slaveWriteAccess));
                 // Each slave drives four motors. Motors 0-3 are on slave 15 and motors 4-7 are on
                 // connectedDevices[0], so the local index is motor-4. Register 63 selects the
                 // slave, and each motor owns four registers at local*4: +0 low step byte, +1 high
                 // step byte, +2 speed divider, +3 run control.
                 if (motorNumber > 3)
                 {
-                    write(63, (byte)connectedDevices[0]);
+                    write(IDAddress, (byte)connectedDevices[0]);
                     // The divider is 5000000 / (velocity * (prescaler+1) * stepsPerMilliMeter *
                     // 16) - 1. For example, velocity 1, prescaler 99 and 200 steps/mm give
                     // 5000000/320000 = 15.625, which rounds to 16, so 15 is written.
@@ -236,7 +236,7 @@ namespace NANCSY
                 }
                 else
                 {
-                    write(63, 15);
+                    write(IDAddress, Master);
                     // Register 2+motor*4 on slave 15 is the speed divider for motors 0-3.
                     write((byte)(2 + (motorNumber) * 4), (byte)desiredi);
                 }
@@ -825,7 +825,7 @@ MessageBoxIcon.Warning);
                             if (i > 3)
                             {
                                 // connected devices are stored in ascii right now which is less than 256.. thos isnt nessecary as the values stored in the memory registers should be stored as int or uint which are base 0 rather than base 1.
-                                write(63, (byte)connectedDevices[0]);
+                                write(IDAddress, (byte)connectedDevices[0]);
                                 // The low byte goes to register +0 and the high byte to +1. Both
                                 // are written before runUp writes register +3, so the run starts
                                 // with the new count.
@@ -834,10 +834,10 @@ MessageBoxIcon.Warning);
                             }
                             else
                             {
-                                write(63, 15);
+                                write(IDAddress, Master);
                                 // Slave 15 is selected for motors 0-3 before their step registers
                                 // are written.
-                                write(63, 15);
+                                write(IDAddress, Master);
                                 write((byte)(i * 4), (byte)least);
                                 write((byte)(1 + i * 4), (byte)rem);
                             }
@@ -866,14 +866,14 @@ MessageBoxIcon.Warning);
                             int rem = (int)(Math.Floor(currentSteps / 256));
                             if (i > 3)
                             {
-                                write(63, (byte)connectedDevices[0]);
+                                write(IDAddress, (byte)connectedDevices[0]);
                                 write((byte)((i - 4) * 4), (byte)least);
                                 write((byte)(1 + (i - 4) * 4), (byte)rem);
                             }
                             else
                             {
-                                write(63, 15);
-                                write(63, 15);
+                                write(IDAddress, Master);
+                                write(IDAddress, Master);
                                 write((byte)(i * 4), (byte)least);
                                 write((byte)(1 + i * 4), (byte)rem);
                             }
@@ -911,7 +911,7 @@ MessageBoxIcon.Warning);
                 for (int i = 0; i < connectedDevices.Count(); i++)
                 {
                     //select the correct address
-                    write(63, (byte) connectedDevices[i]);
+                    write(IDAddress, (byte) connectedDevices[i]);
                     //wiriting the multiplyer to a 0 speed results in stopping
                     for (int j = 0; j < 4; j++)
                     {
@@ -952,12 +952,12 @@ MessageBoxIcon.Warning);
                 //choose the correct slave and set the multiplier
                 if (channel > 3)
                 {
-                    write(63, (byte)connectedDevices[0]);
+                    write(IDAddress, (byte)connectedDevices[0]);
                     write((byte)(3 + (channel - 4) * 4), multiplier);
                 }
                 else
                 {
-                    write(63, 15);
+                    write(IDAddress, Master);
                     write((byte)(3 + channel * 4), multiplier);
                 }
                 //update the gui
@@ -992,7 +992,7 @@ MessageBoxIcon.Warning);
             {
                 if (motornumber > 3)
                 {
-                    write(63, (byte) connectedDevices[0]);
+                    write(IDAddress, (byte) connectedDevices[0]);
                     // Multiplier plus 3 runs the motor up and multiplier plus 2 runs it down. The
                     // settings file comment requires the multiplier to be divisible by 8, which
                     // leaves the low bits free for these offsets.
@@ -1000,7 +1000,7 @@ MessageBoxIcon.Warning);
                 }
                 else
                 {
-                    write(63, 15);
+                    write(IDAddress, Master);
                     write((byte) (3 + (motornumber) * 4), (byte)(3 + multiplier));
                 }
             }
@@ -1012,9 +1012,9 @@ MessageBoxIcon.Warning);
                 if (Motors[motornumber].DirectionChanged)
                 {
                     //calculate the desired speed as interpreted by the user interface
-                    int desiredi = (int)(Math.Round(5000000.0 / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * 16))) - 1;
+                    int desiredi = (int)(Math.Round(Clock / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
                     //choose the correct slave
-                    write(63, (byte)(15 + slaveReadAccess + slaveWriteAccess));
+                    write(IDAddress, (byte)(Master + slaveReadAccess + slaveWriteAccess));
                     //set true so the slow function can reset the last direction to run
                     Motors[motornumber].BacklashRun = true;
                     //calculate the number of steps to move. take the backlash into account
@@ -1032,14 +1032,14 @@ MessageBoxIcon.Warning);
                     //choose the correct slave and write to the appropriate register the proper microstep
                     if (motornumber > 3)
                     {
-                        write(63, (byte)connectedDevices[0]);
+                        write(IDAddress, (byte)connectedDevices[0]);
                         write((byte)((motornumber - 4) * 4), (byte)least1);
                         write((byte)(1 + (motornumber - 4) * 4), (byte)rem1);
                         write((byte)(2 + (motornumber - 4) * 4), (byte)desiredi);
                     }
                     else
                     {
-                        write(63, 15);
+                        write(IDAddress, Master);
                         write((byte)(motornumber * 4), (byte)least1);
                         write((byte)(1 + (motornumber) * 4), (byte)rem1);
                         write((byte)(2 + (motornumber) * 4), (byte)desiredi);
@@ -1047,12 +1047,12 @@ MessageBoxIcon.Warning);
                     //start the motor
                     if (motornumber > 3)
                     {
-                        write(63, (byte)connectedDevices[0]);
+                        write(IDAddress, (byte)connectedDevices[0]);
                         write((byte)(3 + (motornumber - 4) * 4), (byte)(3 + multiplier));
                     }
                     else
                     {
-                        write(63, 15);
+                        write(IDAddress, Master);
                         write((byte)(3 + (motornumber) * 4), (byte)(3 + multiplier));
                     }
                 }
@@ -1095,13 +1095,13 @@ MessageBoxIcon.Warning);
             {
                 if (motornumber > 3)
                 {
-                    write(63, (byte)connectedDevices[0]);
+                    write(IDAddress, (byte)connectedDevices[0]);
                     // Offset 2 on the control register selects downward running.
                     write((byte)(3 + (motornumber - 4) * 4), (byte)(2 + multiplier));
                 }
                 else
                 {
-                    write(63, 15);
+                    write(IDAddress, Master);
                     write((byte)(3 + (motornumber) * 4), (byte)(2 + multiplier));
                 }
             }
@@ -1114,8 +1114,8 @@ MessageBoxIcon.Warning);
                     double backlash1;
                     // This is the same divider formula as FixVelocityText, using the fixed
                     // backlashSpeed so the backlash leg is driven at a known speed.
-                    int desiredi = (int)(Math.Round(5000000.0 / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * 16))) - 1;
-                    write(63, (byte)(15 + slaveReadAccess + slaveWriteAccess));
+                    int desiredi = (int)(Math.Round(Clock / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
+                    write(IDAddress, (byte)(Master + slaveReadAccess + slaveWriteAccess));
                     Motors[motornumber].BacklashRun = true;
                     backlash1 = stepsPerMilliMeter * Motors[motornumber].Backlash;
                     backlash1 = Math.Round(backlash1);
@@ -1123,26 +1123,26 @@ MessageBoxIcon.Warning);
                     int rem1 = (int)(Math.Floor(backlash1 / 256));
                     if (motornumber > 3)
                     {
-                        write(63, (byte)connectedDevices[0]);
+                        write(IDAddress, (byte)connectedDevices[0]);
                         write((byte)((motornumber - 4) * 4), (byte)least1);
                         write((byte)(1 + (motornumber - 4) * 4), (byte)rem1);
                         write((byte)(2 + (motornumber - 4) * 4), (byte)desiredi);
                     }
                     else
                     {
-                        write(63, 15);
+                        write(IDAddress, Master);
                         write((byte)(motornumber * 4), (byte)least1);
                         write((byte)(1 + (motornumber) * 4), (byte)rem1);
                         write((byte)(2 + (motornumber) * 4), (byte)desiredi);
                     }
                     if (motornumber > 3)
                     {
-                        write(63, (byte)connectedDevices[0]);
+                        write(IDAddress, (byte)connectedDevices[0]);
                         write((byte)(3 + (motornumber - 4) * 4), (byte)(2 + multiplier));
                     }
                     else
                     {
-                        write(63, 15);
+                        write(IDAddress, Master);
                         write((byte)(3 + (motornumber) * 4), (byte)(2 + multiplier));
                     }
                 }
@@ -1193,13 +1193,13 @@ MessageBoxIcon.Warning);
                     int rem = (int)(Math.Floor(currentSteps / 256));
                     if (motornumber > 3)
                     {
-                        write(63, (byte)connectedDevices[0]);
+                        write(IDAddress, (byte)connectedDevices[0]);
                         write((byte)((motornumber - 4) * 4), (byte)least);
                         write((byte)(1 + (motornumber - 4) * 4), (byte)rem);
                     }
                     else
                     {
-                        write(63, 15);
+                        write(IDAddress, Master);
                         write((byte)(motornumber * 4), (byte)least);
                         write((byte)(1 + (motornumber) * 4), (byte)rem);
                     }

@@ -55,7 +55,7 @@ namespace NANCSY
                         // Axes 4 and above live on the first detected slave board. Register 0x3F
                         // selects that board, and the axis index is rebased to 0..3 on it. This
                         // throws if no slave was found.
-                        write(0x3F, (byte)connectedDevices[0]);
+                        write(IDAddress, (byte)connectedDevices[0]);
                         // Each axis owns four registers starting at index*4. Offset 0 holds the
                         // low count byte, 1 the high byte, 2 is read before the count, and 3 takes
                         // the direction or mode.
@@ -65,7 +65,7 @@ namespace NANCSY
                     else
                     {
                         // Axes 0..3 are addressed through board selector 0xF.
-                        write(0x3F, 0xf);
+                        write(IDAddress, Master);
                         write((byte)(axisNumber * 4), (byte)lowByte);
                         write((byte)(1 + axisNumber * 4), (byte)highByte);
                     }
@@ -120,13 +120,13 @@ namespace NANCSY
                         //Setting the quantity of halfsteps needed. 
                         if (i > 3)
                         {
-                            write(0x3F, (byte)connectedDevices[0]);
+                            write(IDAddress, (byte)connectedDevices[0]);
                             write((byte)((i - 4) * 4), (byte)lowByte);
                             write((byte)(1 + (i - 4) * 4), (byte)highByte);
                         }
                         else
                         {
-                            write(0x3F, 0xf);
+                            write(IDAddress, Master);
                             write((byte)(i * 4), (byte)lowByte);
                             write((byte)(1 + i * 4), (byte)highByte);
                         }
@@ -178,13 +178,13 @@ namespace NANCSY
                         //Setting the quantity of halfsteps needed. 
                         if (i > 3)
                         {
-                            write(0x3F, (byte)connectedDevices[0]);
+                            write(IDAddress, (byte)connectedDevices[0]);
                             write((byte)((i - 4) * 4), (byte)lowByte);
                             write((byte)(1 + (i - 4) * 4), (byte)highByte);
                         }
                         else
                         {
-                            write(0x3F, 0xf);
+                            write(IDAddress, Master);
                             write((byte)(i * 4), (byte)lowByte);
                             write((byte)(1 + i * 4), (byte)highByte);
                         }
@@ -221,13 +221,13 @@ namespace NANCSY
                         
                         if (i > 3)
                         {
-                            write(0x3F, (byte)connectedDevices[0]);
+                            write(IDAddress, (byte)connectedDevices[0]);
                             write((byte)((i - 4) * 4), 0xFE);
                             write((byte)(1 + (i - 4) * 4), 0xFE);
                         }
                         else
                         {
-                            write(0x3F, 0x0F);
+                            write(IDAddress, Master);
                             write((byte)(i * 4), 0xFE);
                             write((byte)(1 + i * 4), 0xFE);
                         }
@@ -274,13 +274,13 @@ namespace NANCSY
                         
                         if (i > 3)
                         {
-                            write(0x3F, (byte)connectedDevices[0]);
+                            write(IDAddress, (byte)connectedDevices[0]);
                             write((byte)((i - 4) * 4), 0xFE);
                             write((byte)(1 + (i - 4) * 4), 0xFE);
                         }
                         else
                         {
-                            write(0x3F, 0x0F);
+                            write(IDAddress, Master);
                             write((byte)(i * 4), 0xFE);
                             write((byte)(1 + i * 4), 0xFE);
                         }
@@ -333,7 +333,7 @@ namespace NANCSY
 
                         if (i > 3)
                         {
-                            write(0x3F, (byte)connectedDevices[0]);
+                            write(IDAddress, (byte)connectedDevices[0]);
                             //"Attacking" lower byte
                             read((byte)(2 + (i - 4) * 4));
 
@@ -352,7 +352,7 @@ namespace NANCSY
                         }
                         else
                         {
-                            write(0x3F, 0x0F);
+                            write(IDAddress, Master);
                             //"Attacking" lower byte
                             read((byte)(2 + i * 4));
 
@@ -384,7 +384,7 @@ namespace NANCSY
 
                         if (i > 3)
                         {
-                            write(0x3F, (byte)connectedDevices[0]);
+                            write(IDAddress, (byte)connectedDevices[0]);
                             //"Attacking" lower byte
                             read((byte)(2 + (i - 4) * 4));
 
@@ -403,7 +403,7 @@ namespace NANCSY
                         }
                         else
                         {
-                            write(0x3F, 0x0F);
+                            write(IDAddress, Master);
                             //"Attacking" lower byte
                             read((byte)(2 + i * 4));
 
@@ -570,14 +570,14 @@ namespace NANCSY
             try
             {
                 //check if new entered value exceeds the overall range. //КОСТЫЛЬ
-                if (Convert.ToDouble(txtbox.Text) > 1)
+                if (Convert.ToDouble(txtbox.Text) > MaxSteps)
                 {
-                    txtbox.Text = 1.ToString("####0.000");
+                    txtbox.Text = MaxSteps.ToString("####0.000");
                 }
 
-                if (Convert.ToDouble(txtbox.Text) < 0)
+                if (Convert.ToDouble(txtbox.Text) < MinSteps)
                 {
-                    txtbox.Text = 0.ToString("####0.000");
+                    txtbox.Text = MinSteps.ToString("####0.000");
                 }
             }
             catch (FormatException ex)
@@ -638,7 +638,7 @@ namespace NANCSY
             for (byte j = 0; j < 16; j++)
             {
                 //Записываем id слейва, которому будем слать посылки с настройками
-                write(0x3F, j);
+                write(IDAddress, j);
 
                 //Проверяем, принимает ли слэйв посылки
                 write(3, multiplier);
@@ -714,7 +714,7 @@ namespace NANCSY
                             {
                                 if (motornumber > 3)
                                 {
-                                    write(0x3F, (byte)connectedDevices[0]);
+                                    write(IDAddress, (byte)connectedDevices[0]);
                                     // Only the steps gained since the last pass are sent, with a zero
                                     // high byte, so each increment must stay below 256.
                                     write((byte)((motornumber - 4) * 4), (byte)(currentTick - lastSteps[motornumber]));
@@ -726,7 +726,7 @@ namespace NANCSY
                                 }
                                 else
                                 {
-                                    write(0x3F, 0xF);
+                                    write(IDAddress, Master);
 
                                     write((byte)(motornumber * 4), (byte)(currentTick - lastSteps[motornumber]));
                                     write((byte)(1 + motornumber * 4), 0x00);

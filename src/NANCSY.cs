@@ -592,7 +592,7 @@ namespace NANCSY
             MinVelocity = Math.Round((double)Clock / (((255) * (prescaler + 1) * stepsPerMilliMeter) * PulsePerCycle),3);
             // Rounding to three decimals can drop the speed just enough that the divider comes out
             // at 256. In that case it is bumped by 0.001 so the divider stays within a byte.
-            if (255 < (int)Math.Round(Clock / (MinVelocity * (prescaler + 1) * stepsPerMilliMeter * 16.0)) - 1)
+            if (255 < (int)Math.Round(Clock / (MinVelocity * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle)) - 1)
                 MinVelocity += 0.001;
 
             // Only axes 1 to 4 take a saved LastDirection. Anything other than "up" counts as

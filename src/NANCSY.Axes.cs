@@ -766,7 +766,7 @@ MessageBoxIcon.Warning);
             // The "Zero" prefix is 4 characters long. The current position becomes the reference
             // for relative display.
             int motorNumber = Convert.ToInt32(button.Name.Substring(4)) - 1;
-            Motors[motorNumber].ZeroPosition = Convert.ToDouble(Motors[motorNumber].ActualPosition);
+            Motors[motorNumber].ZeroPosition = Motors[motorNumber].ActualPosition;
             if(Motors[motorNumber].Delta)
                 Motors[motorNumber].Position.Text = (Motors[motorNumber].ActualPosition - Motors[motorNumber].ZeroPosition).ToString("####0.000");
         }
@@ -780,13 +780,13 @@ MessageBoxIcon.Warning);
                 if (!Motors[motorNumber].Delta)
                 {
                     Motors[motorNumber].Delta = true;
-                    Motors[motorNumber].Position.Text = (Convert.ToDouble(Motors[motorNumber].ActualPosition) - Motors[motorNumber].ZeroPosition).ToString("####0.000");
+                    Motors[motorNumber].Position.Text = (Motors[motorNumber].ActualPosition - Motors[motorNumber].ZeroPosition).ToString("####0.000");
                     button.Text = @"A";
                 }
                 else
                 {
                     Motors[motorNumber].Delta = false;
-                    Motors[motorNumber].Position.Text = Convert.ToDouble(Motors[motorNumber].ActualPosition).ToString("####0.000");
+                    Motors[motorNumber].Position.Text = Motors[motorNumber].ActualPosition.ToString("####0.000");
                     button.Text = @"R";
                 }
         }
@@ -857,7 +857,7 @@ MessageBoxIcon.Warning);
                             // added when the previous move went the other way, which is when
                             // LastDirection is false.
                             double currentSteps = 0;
-                            currentSteps = (stepsPerMilliMeter * (Convert.ToDouble(Motors[i].ActualPosition) - Convert.ToDouble(Motors[i].Target.Text)));
+                            currentSteps = (stepsPerMilliMeter * (Motors[i].ActualPosition - Convert.ToDouble(Motors[i].Target.Text)));
                             if (!Motors[i].LastDirection)
                                 currentSteps += stepsPerMilliMeter * Motors[i].Backlash;
                             // This is the same two-byte split as the up case.

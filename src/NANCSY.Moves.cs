@@ -329,7 +329,6 @@ namespace NANCSY
                     if (Motors[i].BacklashRun)
                     {
                         double BacklashRunSteps = 0;
-                        double BacklashRunMM = 0;
 
                         if (i > 3)
                         {
@@ -665,7 +664,6 @@ namespace NANCSY
             double stepsTravelledByEngine = 0;
             bool run;
 
-            int z = 0;
             do
             {
                 // While paused this loop spins, and every axis is flagged to reset its pacing so
@@ -718,7 +716,7 @@ namespace NANCSY
                                     // Only the steps gained since the last pass are sent, with a zero
                                     // high byte, so each increment must stay below 256.
                                     write((byte)((motornumber - 4) * 4), (byte)(currentTick - lastSteps[motornumber]));
-                                    write((byte)(1 + (motornumber - 4) * 4), (byte)0x00);
+                                    write((byte)(1 + (motornumber - 4) * 4), 0x00);
                                     // The direction register takes 2 or 3 plus the multiplier,
                                     // depending on LastDirection.
                                     if (Motors[motornumber].LastDirection) write((byte)(3 + (motornumber - 4) * 4), (byte)(2 + multiplier));
@@ -734,8 +732,6 @@ namespace NANCSY
                                     if (Motors[motornumber].LastDirection) write((byte)(3 + motornumber * 4), (byte)(2 + multiplier));
                                     else write((byte)(3 + motornumber * 4), (byte)(3 + multiplier));
                                 }
-                                z = lastSteps[0];
-
                                 lastSteps[motornumber] = (int)currentTick;
 
                                 // Steps are scaled back to thousandths of a mm. For example, 100 steps

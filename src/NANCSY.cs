@@ -801,8 +801,7 @@ namespace NANCSY
         }
         private void BacklashSettings(object sender, EventArgs e)
         {
-            System.Windows.Forms.Control s = (System.Windows.Forms.Control)sender;
-            BacklashSettings(s);
+            BacklashSettings((System.Windows.Forms.Control)sender);
 
         }
 

@@ -219,7 +219,7 @@ namespace NANCSY
                 }
                 //Since the user will not likely be the type to precisely measure velocity as is necessary for this controlling scheme
                 //use the steps to calculate backwards to give the user a chance to understand hwo many millimeters per second the motor can travel.
-                int desiredi = (int)(Math.Round(Clock / (velocity * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
+                int speedDivider = (int)(Math.Round(Clock / (velocity * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
                 //Choose the correct slave.Each slave has 4 memory controlling registers for running the stepper motors. 
                 write(IDAddress, (byte)(Master + slaveReadAccess + slaveWriteAccess));
                 // Each slave drives four motors. Motors 0-3 are on slave 15 and motors 4-7 are on
@@ -232,13 +232,13 @@ namespace NANCSY
                     // The divider is 5000000 / (velocity * (prescaler+1) * stepsPerMilliMeter *
                     // 16) - 1. For example, velocity 1, prescaler 99 and 200 steps/mm give
                     // 5000000/320000 = 15.625, which rounds to 16, so 15 is written.
-                    write((byte)(2 + (motorNumber - 4) * 4), (byte)desiredi);
+                    write((byte)(2 + (motorNumber - 4) * 4), (byte)speedDivider);
                 }
                 else
                 {
                     write(IDAddress, Master);
                     // Register 2+motor*4 on slave 15 is the speed divider for motors 0-3.
-                    write((byte)(2 + (motorNumber) * 4), (byte)desiredi);
+                    write((byte)(2 + (motorNumber) * 4), (byte)speedDivider);
                 }
 
             }
@@ -732,27 +732,27 @@ MessageBoxIcon.Warning);
             // The file is rewritten from current values each time. Its key names must match what
             // the settings loader expects.
             File.WriteAllText("Admin/userSettings", string.Empty);
-            StreamWriter favoriteSettings = new StreamWriter("Admin/userSettings");
-            favoriteSettings.WriteLine("csvPath=" + csvPath);
-            favoriteSettings.WriteLine("axesCount=" + axesCount.ToString());
-            favoriteSettings.WriteLine("maximumAxes=" + maximumAxes.ToString());
-            favoriteSettings.WriteLine("maxVelocity=" + maxVelocity.ToString());
-            favoriteSettings.WriteLine("stepsPerMilliMeter=" + stepsPerMilliMeter.ToString());
-            favoriteSettings.WriteLine("// 8 = no power, 248 = full power, must be divisible by 8");
-            favoriteSettings.WriteLine("multiplier=" + multiplier.ToString());
-            favoriteSettings.WriteLine("// divider(lower = faster) max = 200");
-            favoriteSettings.WriteLine("prescaler=" + prescaler.ToString());
-            favoriteSettings.WriteLine("// up OR down");
+            StreamWriter userSettingsFile = new StreamWriter("Admin/userSettings");
+            userSettingsFile.WriteLine("csvPath=" + csvPath);
+            userSettingsFile.WriteLine("axesCount=" + axesCount.ToString());
+            userSettingsFile.WriteLine("maximumAxes=" + maximumAxes.ToString());
+            userSettingsFile.WriteLine("maxVelocity=" + maxVelocity.ToString());
+            userSettingsFile.WriteLine("stepsPerMilliMeter=" + stepsPerMilliMeter.ToString());
+            userSettingsFile.WriteLine("// 8 = no power, 248 = full power, must be divisible by 8");
+            userSettingsFile.WriteLine("multiplier=" + multiplier.ToString());
+            userSettingsFile.WriteLine("// divider(lower = faster) max = 200");
+            userSettingsFile.WriteLine("prescaler=" + prescaler.ToString());
+            userSettingsFile.WriteLine("// up OR down");
             // Keys run from LastDirection1 to LastDirection8 (1-based). A true LastDirection is
             // written as "up"; runUp clears LastDirection and runDown sets it.
             for (int i = 1; i <= 8; i++)
             {
                 if(Motors[i-1].LastDirection)
-                    favoriteSettings.WriteLine("LastDirection" + i.ToString() + "=up");
+                    userSettingsFile.WriteLine("LastDirection" + i.ToString() + "=up");
                 else
-                    favoriteSettings.WriteLine("LastDirection" + i.ToString() + "=down");
+                    userSettingsFile.WriteLine("LastDirection" + i.ToString() + "=down");
             }
-            favoriteSettings.Close();
+            userSettingsFile.Close();
         }
         // The user can explicitly specify a position or leave the control with the default value users the initial target and setpositionform method.
         private void SetPositionButton_Click(object sender, EventArgs e)
@@ -816,11 +816,11 @@ MessageBoxIcon.Warning);
                                 currentSteps += stepsPerMilliMeter * Motors[i].Backlash;
                             //send the steps the motor has to off
                             currentSteps = Math.Round(currentSteps);
-                            int least = Convert.ToInt16(currentSteps % 256);
+                            int lowByte = Convert.ToInt16(currentSteps % 256);
                             // The step count is split into two bytes. For example, 1000 steps give
                             // a low byte of 232 and a high byte of 3, since 3*256+232 = 1000.
                             // Counts must stay below 65536 to fit.
-                            int rem = (int)(Math.Floor(currentSteps / 256));
+                            int highByte = (int)(Math.Floor(currentSteps / 256));
                             //depending on what axis the motor is move to the correct slave address
                             if (i > 3)
                             {
@@ -829,8 +829,8 @@ MessageBoxIcon.Warning);
                                 // The low byte goes to register +0 and the high byte to +1. Both
                                 // are written before runUp writes register +3, so the run starts
                                 // with the new count.
-                                write((byte)((i - 4) * 4), (byte)least);
-                                write((byte)(1 + (i - 4) * 4), (byte)rem);
+                                write((byte)((i - 4) * 4), (byte)lowByte);
+                                write((byte)(1 + (i - 4) * 4), (byte)highByte);
                             }
                             else
                             {
@@ -838,8 +838,8 @@ MessageBoxIcon.Warning);
                                 // Slave 15 is selected for motors 0-3 before their step registers
                                 // are written.
                                 write(IDAddress, Master);
-                                write((byte)(i * 4), (byte)least);
-                                write((byte)(1 + i * 4), (byte)rem);
+                                write((byte)(i * 4), (byte)lowByte);
+                                write((byte)(1 + i * 4), (byte)highByte);
                             }
                             // a routine to start the motors depending on the status of the motor.
                             runUp(i);
@@ -862,20 +862,20 @@ MessageBoxIcon.Warning);
                                 currentSteps += stepsPerMilliMeter * Motors[i].Backlash;
                             // This is the same two-byte split as the up case.
                             currentSteps = Math.Round(currentSteps);
-                            int least = Convert.ToInt16(currentSteps % 256);
-                            int rem = (int)(Math.Floor(currentSteps / 256));
+                            int lowByte = Convert.ToInt16(currentSteps % 256);
+                            int highByte = (int)(Math.Floor(currentSteps / 256));
                             if (i > 3)
                             {
                                 write(IDAddress, (byte)connectedDevices[0]);
-                                write((byte)((i - 4) * 4), (byte)least);
-                                write((byte)(1 + (i - 4) * 4), (byte)rem);
+                                write((byte)((i - 4) * 4), (byte)lowByte);
+                                write((byte)(1 + (i - 4) * 4), (byte)highByte);
                             }
                             else
                             {
                                 write(IDAddress, Master);
                                 write(IDAddress, Master);
-                                write((byte)(i * 4), (byte)least);
-                                write((byte)(1 + i * 4), (byte)rem);
+                                write((byte)(i * 4), (byte)lowByte);
+                                write((byte)(1 + i * 4), (byte)highByte);
                             }
                             // runDown writes the control register last, after the step count.
                             runDown(i);
@@ -1012,37 +1012,37 @@ MessageBoxIcon.Warning);
                 if (Motors[motornumber].DirectionChanged)
                 {
                     //calculate the desired speed as interpreted by the user interface
-                    int desiredi = (int)(Math.Round(Clock / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
+                    int speedDivider = (int)(Math.Round(Clock / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
                     //choose the correct slave
                     write(IDAddress, (byte)(Master + slaveReadAccess + slaveWriteAccess));
                     //set true so the slow function can reset the last direction to run
                     Motors[motornumber].BacklashRun = true;
                     //calculate the number of steps to move. take the backlash into account
-                    double backlash1;
+                    double backlashSteps;
                     // The backlash distance in steps is written as the move count and driven at
                     // backlashSpeed, before the slow worker takes over. BacklashRun tells the
                     // worker this first leg is the backlash leg.
-                    backlash1 = (stepsPerMilliMeter *Motors[motornumber].Backlash);
+                    backlashSteps = (stepsPerMilliMeter *Motors[motornumber].Backlash);
                     //break the number up into the appropriate form to write to the slave address
-                    backlash1 = Math.Round(backlash1);
-                    int least1 = Convert.ToInt16(backlash1 % 256);
+                    backlashSteps = Math.Round(backlashSteps);
+                    int lowByte = Convert.ToInt16(backlashSteps % 256);
                     // This is the same two-byte split as the normal move. For example, 300 steps
                     // give a low byte of 44 and a high byte of 1.
-                    int rem1 = (int)(Math.Floor(backlash1 / 256));
+                    int highByte = (int)(Math.Floor(backlashSteps / 256));
                     //choose the correct slave and write to the appropriate register the proper microstep
                     if (motornumber > 3)
                     {
                         write(IDAddress, (byte)connectedDevices[0]);
-                        write((byte)((motornumber - 4) * 4), (byte)least1);
-                        write((byte)(1 + (motornumber - 4) * 4), (byte)rem1);
-                        write((byte)(2 + (motornumber - 4) * 4), (byte)desiredi);
+                        write((byte)((motornumber - 4) * 4), (byte)lowByte);
+                        write((byte)(1 + (motornumber - 4) * 4), (byte)highByte);
+                        write((byte)(2 + (motornumber - 4) * 4), (byte)speedDivider);
                     }
                     else
                     {
                         write(IDAddress, Master);
-                        write((byte)(motornumber * 4), (byte)least1);
-                        write((byte)(1 + (motornumber) * 4), (byte)rem1);
-                        write((byte)(2 + (motornumber) * 4), (byte)desiredi);
+                        write((byte)(motornumber * 4), (byte)lowByte);
+                        write((byte)(1 + (motornumber) * 4), (byte)highByte);
+                        write((byte)(2 + (motornumber) * 4), (byte)speedDivider);
                     }
                     //start the motor
                     if (motornumber > 3)
@@ -1111,29 +1111,29 @@ MessageBoxIcon.Warning);
                 Motors[motornumber].SlowRunning = true;
                 if (Motors[motornumber].DirectionChanged)
                 {
-                    double backlash1;
+                    double backlashSteps;
                     // This is the same divider formula as FixVelocityText, using the fixed
                     // backlashSpeed so the backlash leg is driven at a known speed.
-                    int desiredi = (int)(Math.Round(Clock / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
+                    int speedDivider = (int)(Math.Round(Clock / (backlashSpeed * (prescaler + 1) * stepsPerMilliMeter * PulsePerCycle))) - 1;
                     write(IDAddress, (byte)(Master + slaveReadAccess + slaveWriteAccess));
                     Motors[motornumber].BacklashRun = true;
-                    backlash1 = stepsPerMilliMeter * Motors[motornumber].Backlash;
-                    backlash1 = Math.Round(backlash1);
-                    int least1 = Convert.ToInt16(backlash1 % 256);
-                    int rem1 = (int)(Math.Floor(backlash1 / 256));
+                    backlashSteps = stepsPerMilliMeter * Motors[motornumber].Backlash;
+                    backlashSteps = Math.Round(backlashSteps);
+                    int lowByte = Convert.ToInt16(backlashSteps % 256);
+                    int highByte = (int)(Math.Floor(backlashSteps / 256));
                     if (motornumber > 3)
                     {
                         write(IDAddress, (byte)connectedDevices[0]);
-                        write((byte)((motornumber - 4) * 4), (byte)least1);
-                        write((byte)(1 + (motornumber - 4) * 4), (byte)rem1);
-                        write((byte)(2 + (motornumber - 4) * 4), (byte)desiredi);
+                        write((byte)((motornumber - 4) * 4), (byte)lowByte);
+                        write((byte)(1 + (motornumber - 4) * 4), (byte)highByte);
+                        write((byte)(2 + (motornumber - 4) * 4), (byte)speedDivider);
                     }
                     else
                     {
                         write(IDAddress, Master);
-                        write((byte)(motornumber * 4), (byte)least1);
-                        write((byte)(1 + (motornumber) * 4), (byte)rem1);
-                        write((byte)(2 + (motornumber) * 4), (byte)desiredi);
+                        write((byte)(motornumber * 4), (byte)lowByte);
+                        write((byte)(1 + (motornumber) * 4), (byte)highByte);
+                        write((byte)(2 + (motornumber) * 4), (byte)speedDivider);
                     }
                     if (motornumber > 3)
                     {
@@ -1189,19 +1189,19 @@ MessageBoxIcon.Warning);
                     if (!Motors[motornumber].LastDirection)
                         currentSteps += stepsPerMilliMeter * Motors[motornumber].Backlash;
                     currentSteps = Math.Round(currentSteps);
-                    int least = Convert.ToInt16(currentSteps % 256);
-                    int rem = (int)(Math.Floor(currentSteps / 256));
+                    int lowByte = Convert.ToInt16(currentSteps % 256);
+                    int highByte = (int)(Math.Floor(currentSteps / 256));
                     if (motornumber > 3)
                     {
                         write(IDAddress, (byte)connectedDevices[0]);
-                        write((byte)((motornumber - 4) * 4), (byte)least);
-                        write((byte)(1 + (motornumber - 4) * 4), (byte)rem);
+                        write((byte)((motornumber - 4) * 4), (byte)lowByte);
+                        write((byte)(1 + (motornumber - 4) * 4), (byte)highByte);
                     }
                     else
                     {
                         write(IDAddress, Master);
-                        write((byte)(motornumber * 4), (byte)least);
-                        write((byte)(1 + (motornumber) * 4), (byte)rem);
+                        write((byte)(motornumber * 4), (byte)lowByte);
+                        write((byte)(1 + (motornumber) * 4), (byte)highByte);
                     }
                     // The step registers are written before runDown starts the motor. The
                     // direction flags are set afterwards so the timer sees a downward move.

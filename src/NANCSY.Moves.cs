@@ -378,8 +378,8 @@ namespace NANCSY
                     if ((Motors[i].RunningUp || Motors[i].RunningDown) && !Motors[i].SlowRunning)
                     {
                         //Initial position check and calculation.
-                        double stepsApproximation = 0;
-                        double millimetresPassed = 0;
+                        double stepsRemaining = 0;
+                        double millimetresRemaining = 0;
 
                         if (i > 3)
                         {
@@ -388,17 +388,17 @@ namespace NANCSY
                             read((byte)(2 + (i - 4) * 4));
 
                             //Take the higher, 9th, bit of steps from sensor() and read it
-                            stepsApproximation = read((byte)(1 + (i - 4) * 4)) * 256;
+                            stepsRemaining = read((byte)(1 + (i - 4) * 4)) * 256;
                             //Take the lower, 8-bit segment of steps from sensor() and read it
-                            stepsApproximation += read((byte)((i - 4) * 4));
+                            stepsRemaining += read((byte)((i - 4) * 4));
 
                             //"Attacking" lower byte
                             read((byte)(2 + (i - 4) * 4));
 
                             //Take the higher, 9th, bit of steps from sensor() and read it
-                            stepsApproximation = read((byte)(1 + (i - 4) * 4)) * 256;
+                            stepsRemaining = read((byte)(1 + (i - 4) * 4)) * 256;
                             //Take the lower, 8-bit segment of steps from sensor() and read it
-                            stepsApproximation += read((byte)((i - 4) * 4));
+                            stepsRemaining += read((byte)((i - 4) * 4));
                         }
                         else
                         {
@@ -407,33 +407,33 @@ namespace NANCSY
                             read((byte)(2 + i * 4));
 
                             //Take the higher, 9th, bit of steps from sensor() and read it
-                            stepsApproximation = read((byte)(1 + i * 4)) * 256;
+                            stepsRemaining = read((byte)(1 + i * 4)) * 256;
                             //Take the lower, 8-bit segment of steps from sensor() and read it
-                            stepsApproximation += read((byte)(i * 4));
+                            stepsRemaining += read((byte)(i * 4));
 
                             //"Attacking" lower byte
                             read((byte)(2 + i * 4));
 
                             //Take the higher, 9th, bit of steps from sensor() and read it
-                            stepsApproximation = read((byte)(1 + i * 4)) * 256;
+                            stepsRemaining = read((byte)(1 + i * 4)) * 256;
                             //Take the lower, 8-bit segment of steps from sensor() and read it
-                            stepsApproximation += read((byte)(i * 4));
+                            stepsRemaining += read((byte)(i * 4));
                         }
 
                         //We'll receive zero if we restart workflow (new) or after stop.
-                        if (stepsApproximation != 0)
+                        if (stepsRemaining != 0)
                         {
                             // The counter holds the steps still to go, not the steps done. For
                             // example, 400 remaining at 200 steps/mm is 2 mm short of LastTarget.
-                            millimetresPassed = stepsApproximation / stepsPerMilliMeter;
+                            millimetresRemaining = stepsRemaining / stepsPerMilliMeter;
 
                             if (Motors[i].RunningUp) //КОСТЫЛЬ! Для "вверх" мы не сразу находим фактическую позицию на основании таргета.
                                 {
                                     // Going up, position = LastTarget - remaining. With LastTarget
                                     // 10 and 2 mm remaining, that shows 8.
-                                    Motors[i].ActualPosition = Motors[i].LastTarget - millimetresPassed;
+                                    Motors[i].ActualPosition = Motors[i].LastTarget - millimetresRemaining;
                                 }
-                                else Motors[i].ActualPosition = Motors[i].LastTarget + millimetresPassed;
+                                else Motors[i].ActualPosition = Motors[i].LastTarget + millimetresRemaining;
 
                             // Delta axes display position relative to ZeroPosition. ActualPosition
                             // itself stays absolute.
@@ -457,15 +457,15 @@ namespace NANCSY
                             // The axis is stopped first, so the scan below sees it as not running.
                             stop(i);
 
-                            bool flag = false;
+                            bool anyRunning = false;
                             for (int j = 0; j < axesCount; j++)
                             {
-                                if (Motors[j].Running) flag = true;
+                                if (Motors[j].Running) anyRunning = true;
                             }
 
 
                             //If all motors are stopped, change disable redundant buttons.
-                            if (!flag)
+                            if (!anyRunning)
                             {
                                 runButton.Image = play;
                                 // The timer is stopped only once no axis is running. Otherwise the
@@ -653,7 +653,7 @@ namespace NANCSY
         private void SlowWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             long[] lastTick = new long[8];
-            double currentTick;
+            double stepsDue;
             int[] lastSteps = new int[8];
 
             double[] MMAlreadyTravelled = new double[8];
@@ -706,16 +706,16 @@ namespace NANCSY
 
                             // Steps due = elapsed ms * spms * speed. For example, 200 steps/mm, speed
                             // 0.5 and 1000 ms give 100 steps.
-                            currentTick = (int)System.Math.Round((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - lastTick[motornumber]) / (1 / (spms * speed)));
+                            stepsDue = (int)System.Math.Round((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - lastTick[motornumber]) / (1 / (spms * speed)));
 
-                            if (currentTick > lastSteps[motornumber])
+                            if (stepsDue > lastSteps[motornumber])
                             {
                                 if (motornumber > 3)
                                 {
                                     write(IDAddress, (byte)connectedDevices[0]);
                                     // Only the steps gained since the last pass are sent, with a zero
                                     // high byte, so each increment must stay below 256.
-                                    write((byte)((motornumber - 4) * 4), (byte)(currentTick - lastSteps[motornumber]));
+                                    write((byte)((motornumber - 4) * 4), (byte)(stepsDue - lastSteps[motornumber]));
                                     write((byte)(1 + (motornumber - 4) * 4), 0x00);
                                     // The direction register takes 2 or 3 plus the multiplier,
                                     // depending on LastDirection.
@@ -726,13 +726,13 @@ namespace NANCSY
                                 {
                                     write(IDAddress, Master);
 
-                                    write((byte)(motornumber * 4), (byte)(currentTick - lastSteps[motornumber]));
+                                    write((byte)(motornumber * 4), (byte)(stepsDue - lastSteps[motornumber]));
                                     write((byte)(1 + motornumber * 4), 0x00);
 
                                     if (Motors[motornumber].LastDirection) write((byte)(3 + motornumber * 4), (byte)(2 + multiplier));
                                     else write((byte)(3 + motornumber * 4), (byte)(3 + multiplier));
                                 }
-                                lastSteps[motornumber] = (int)currentTick;
+                                lastSteps[motornumber] = (int)stepsDue;
 
                                 // Steps are scaled back to thousandths of a mm. For example, 100 steps
                                 // / 0.2 = 500, and /1000 below gives 0.5 mm.

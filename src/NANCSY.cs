@@ -659,11 +659,11 @@ namespace NANCSY
                     // (prescaler+1) · steps/mm · 16) − 1. With 5000000, prescaler 80, 1000
                     // steps/mm and v = 0.2: 5000000 / (0.2·81·1000·16) ≈ 19.3, rounds to 19, minus
                     // 1 gives 18.
-                    int velocityMult = (int)Math.Round(Clock / (velocity*(prescaler+1)* stepsPerMilliMeter * PulsePerCycle)) - 1;
+                    int speedDivider = (int)Math.Round(Clock / (velocity*(prescaler+1)* stepsPerMilliMeter * PulsePerCycle)) - 1;
                     // Speed registers sit four addresses apart starting at 2 (2, 6, 10, 14), and
                     // only the first four axes get one per device. A divider above 255 is cut to
                     // its low byte by the cast.
-                    write((byte)(2 + j * 4), (byte)velocityMult);
+                    write((byte)(2 + j * 4), (byte)speedDivider);
                 }
             }
             InitTimer();

@@ -24,10 +24,10 @@ namespace NANCSY
                 recheckToolStripMenuItem = NewMenuItem("recheckToolStripMenuItem", "Recheck boards", recheckToolStripMenuItem_Click),
                 exitToolStripMenuItem = NewMenuItem("exitToolStripMenuItem", "Exit", exitToolStripMenuItem_Click));
             axesToolStripMenuItem = NewMenuItem("axesToolStripMenuItem", "Axes",
-                toolStripMenuItem2 = NewMenuItem("toolStripMenuItem2", "1", axes1_click),
-                toolStripMenuItem3 = NewMenuItem("toolStripMenuItem3", "2", axes2_click),
-                toolStripMenuItem4 = NewMenuItem("toolStripMenuItem4", "3", axes3_click),
-                toolStripMenuItem5 = NewMenuItem("toolStripMenuItem5", "4", axes4_click),
+                axes1ToolStripMenuItem = NewMenuItem("axes1ToolStripMenuItem", "1", axes1_click),
+                axes2ToolStripMenuItem = NewMenuItem("axes2ToolStripMenuItem", "2", axes2_click),
+                axes3ToolStripMenuItem = NewMenuItem("axes3ToolStripMenuItem", "3", axes3_click),
+                axes4ToolStripMenuItem = NewMenuItem("axes4ToolStripMenuItem", "4", axes4_click),
                 customToolStripMenuItem = NewMenuItem("customToolStripMenuItem", "Custom...", customToolStripMenuItem_Click));
             cSVToolStripMenuItem = NewMenuItem("cSVToolStripMenuItem", "CSV",
                 saveToolStripMenuItem = NewMenuItem("saveToolStripMenuItem", "Save", SaveDatabase),
@@ -55,15 +55,15 @@ namespace NANCSY
             MoveDownContinuous = Add(panel1, new Button(), "MoveDownContinuous", "Hold down", 201, 4, 80, 28);
             MoveDownContinuous.MouseDown += MoveDownContinuous_MouseDown;
             MoveDownContinuous.MouseUp += MoveDownContinuous_MouseUp;
-            button3 = Add(panel1, new Button(), "button3", "Set position", 285, 4, 90, 28);
-            button3.Click += SetPositionButton_Click;
-            button2 = Add(panel1, new Button(), "button2", "Save", 379, 4, 55, 28);
-            button2.Click += SaveButton_Click;
+            SetPositionButton = Add(panel1, new Button(), "SetPositionButton", "Set position", 285, 4, 90, 28);
+            SetPositionButton.Click += SetPositionButton_Click;
+            SaveButton = Add(panel1, new Button(), "SaveButton", "Save", 379, 4, 55, 28);
+            SaveButton.Click += SaveButton_Click;
             SaveAsButton = Add(panel1, new Button(), "SaveAsButton", "Save as", 438, 4, 65, 28);
             SaveAsButton.Click += SaveAsButton_Click;
             notesButton = Add(panel1, new Button(), "notesButton", "Notes", 507, 4, 60, 28);
             notesButton.Click += notesButton_Click;
-            label38 = Add(panel1, new Label { TextAlign = ContentAlignment.MiddleRight }, "label38", "Port", 580, 4, 40, 28);
+            PortLabel = Add(panel1, new Label { TextAlign = ContentAlignment.MiddleRight }, "PortLabel", "Port", 580, 4, 40, 28);
             ComNames = Add(panel1, new ComboBox(), "ComNames", "", 624, 8, 120, 24);
             RefreshButton = Add(panel1, new Button(), "RefreshButton", "Refresh", 748, 4, 65, 28);
             RefreshButton.Click += Refresh;

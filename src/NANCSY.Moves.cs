@@ -598,7 +598,7 @@ namespace NANCSY
             if (ComNames.Visible)
             {
                 ComNames.Visible = false;
-                label38.Visible = false;
+                PortLabel.Visible = false;
                 RefreshButton.Visible = false;
                 ComConnect.Visible = false;
                 DisconnectButton.Visible = false;
@@ -606,7 +606,7 @@ namespace NANCSY
             else
             {
                 ComNames.Visible = true;
-                label38.Visible = true;
+                PortLabel.Visible = true;
                 RefreshButton.Visible = true;
                 ComConnect.Visible = true;
                 DisconnectButton.Visible = true;

@@ -86,8 +86,8 @@ namespace NANCSY
         private Panel panel1;
         private Button SaveAsButton;
         private Button notesButton;
-        private Button button2;
-        private Button button3;
+        private Button SaveButton;
+        private Button SetPositionButton;
         private Panel panel2;
         private Button MoveUpContinuous;
         private Button stopButton;
@@ -116,10 +116,10 @@ namespace NANCSY
         private ToolStripMenuItem reconnectToolStripMenuItem;
         private ToolStripMenuItem exitToolStripMenuItem;
         private ToolStripMenuItem axesToolStripMenuItem;
-        private ToolStripMenuItem toolStripMenuItem2;
-        private ToolStripMenuItem toolStripMenuItem3;
-        private ToolStripMenuItem toolStripMenuItem4;
-        private ToolStripMenuItem toolStripMenuItem5;
+        private ToolStripMenuItem axes1ToolStripMenuItem;
+        private ToolStripMenuItem axes2ToolStripMenuItem;
+        private ToolStripMenuItem axes3ToolStripMenuItem;
+        private ToolStripMenuItem axes4ToolStripMenuItem;
         private ToolStripMenuItem customToolStripMenuItem;
         private ToolTip runTip1;
         private TextBox stepsAll;
@@ -205,7 +205,7 @@ namespace NANCSY
         private Label name3;
         private Button DisconnectButton;
         private Button RefreshButton;
-        private Label label38;
+        private Label PortLabel;
         private Button ComConnect;
         private ComboBox ComNames;
         private ToolStripStatusLabel statusLabel2;

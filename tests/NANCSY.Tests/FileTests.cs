@@ -99,8 +99,8 @@ namespace NANCSY.Tests
         {
             Session.Run(s =>
             {
-                s.Click("button2");
-                s.Click("button2");
+                s.Click("SaveButton");
+                s.Click("SaveButton");
                 string dated = s.PathOf("Saves/" + DateTime.Today.ToString("yyyyMMdd") + ".txt");
                 string[] lines = File.ReadAllLines(dated);
                 Assert.Equal(12, lines.Length);
@@ -108,7 +108,7 @@ namespace NANCSY.Tests
 
                 s.AnswerFile(s.PathOf("log.txt"));
                 s.Click("SaveAsButton");
-                s.Click("button2");
+                s.Click("SaveButton");
                 Assert.Equal(12, File.ReadAllLines(s.PathOf("log.txt")).Length);
                 Assert.Equal(lines, File.ReadAllLines(dated));
             });
@@ -132,7 +132,7 @@ namespace NANCSY.Tests
                 Session.Raise(s.Get<Label>("name1"), "OnClick", EventArgs.Empty);
                 s.Click("moveUp1");
                 s.WaitForStop(1, "0.010");
-                s.Menu("axesToolStripMenuItem", "toolStripMenuItem3");
+                s.Menu("axesToolStripMenuItem", "axes2ToolStripMenuItem");
                 s.Type("comment2", "kept");
                 s.Type("target2", "1.000");
                 s.Click("runButton");

@@ -104,7 +104,7 @@ namespace NANCSY.Tests
                     ((setPositionForm)dialog).MotorPosition1.Text = "0.026";
                     dialog.DialogResult = DialogResult.OK;
                 });
-                s.Click("button3");
+                s.Click("SetPositionButton");
                 int log = Session.BoardLog().Length;
                 s.Type("target1", "0.282");
                 s.Click("runButton");

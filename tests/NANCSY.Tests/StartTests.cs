@@ -61,7 +61,7 @@ namespace NANCSY.Tests
                 Assert.Equal("Connected to " + Port, s.Status);
                 Assert.Equal(2, s.Dialogs.Count(title => title == "Set position"));
 
-                string[] connection = { "ComNames", "label38", "RefreshButton", "ComConnect", "DisconnectButton" };
+                string[] connection = { "ComNames", "PortLabel", "RefreshButton", "ComConnect", "DisconnectButton" };
                 s.Menu("fileToolStripMenuItem", "showHideConnectionMenuToolStripMenuItem");
                 Assert.All(connection, name => Assert.False(s.Get<Control>(name).Visible));
                 s.Menu("fileToolStripMenuItem", "showHideConnectionMenuToolStripMenuItem");

@@ -52,7 +52,7 @@ namespace NANCSY.Tests
                     boxes[i].Text = positions[i];
                 dialog.DialogResult = DialogResult.OK;
             });
-            s.Click("button3");
+            s.Click("SetPositionButton");
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace NANCSY.Tests
             Session.Run(s =>
             {
                 TableLayoutPanel rows = s.Get<TableLayoutPanel>("tableLayoutPanel1");
-                string[] items = { "toolStripMenuItem2", "toolStripMenuItem3", "toolStripMenuItem4", "toolStripMenuItem5" };
+                string[] items = { "axes1ToolStripMenuItem", "axes2ToolStripMenuItem", "axes3ToolStripMenuItem", "axes4ToolStripMenuItem" };
                 for (int count = 1; count <= 4; count++)
                 {
                     s.Menu("axesToolStripMenuItem", items[count - 1]);
